@@ -46,7 +46,7 @@ internal class FinalAssemblyScanJob : IJob
         // Notifications for other tags are ignored; the trigger keeps its last value until the
         // next change arrives.
         if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString)
-            DataManager.TryCastGet(obcValueChange, out trigger);
+            DataManager.TryCastGet(obcValueChange, ref trigger);
     }
 
     public void Run()

@@ -69,7 +69,7 @@ internal class FinishedOrderJob : IJob
             return;
 
         if (obcValueChange.Tag.ValueAsString == _tagTrigger.ValueAsString)
-            DataManager.TryCastGet(obcValueChange, out trigger);
+            DataManager.TryCastGet(obcValueChange, ref trigger);
     }
 
     public void Run()

@@ -1,3 +1,4 @@
+using MES.Managers;
 using MES.Models;
 using Opc.UaFx;
 using OpcUA.Common;
@@ -34,7 +35,7 @@ public class KeepAliveJob : IJob, IKeepAliveJob
     {
         if (obcValueChange.Tag.ValueAsString == TagKeepAlive.ValueAsString)
         {
-            DataManager.TryCastGet(obcValueChange, out keepAlive);
+            DataManager.TryCastGet(obcValueChange, ref keepAlive);
         }
     }
 

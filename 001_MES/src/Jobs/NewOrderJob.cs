@@ -65,7 +65,7 @@ internal class NewOrderJob : IJob
             return;
 
         if (obcValueChange.Tag.ValueAsString == tagTrigger.ValueAsString)
-            DataManager.TryCastGet(obcValueChange, out trigger);
+            DataManager.TryCastGet(obcValueChange, ref trigger);
     }
 
     public void Run()

@@ -353,7 +353,7 @@ namespace MES.Jobs
 						}
 
 						//check if values of database entry and values written again into OPC node are the same
-						dataWrittenToOPCCorrectly = verifiedDataWitchValues.DataEquals(processDataWitchValues, ref missingValuesFromDB, ref listMissingValues, tryCount++, true);
+						dataWrittenToOPCCorrectly = verifiedDataWitchValues.DataEquals(processDataWitchValues, out missingValuesFromDB, out listMissingValues, tryCount++, true);
 						if (dataWrittenToOPCCorrectly)
 						{
 							break;

@@ -72,7 +72,7 @@ public record MachineContext(MachineConfig Config, OpcUaManager OpcUaManager)
          // Jobs are set up only after the first connection, then their tags are read.
          foreach (var job in Jobs)
          {
-            job.Init(tryAgain: false);
+            job.Init(force: false);
          }
          
          List<OpcNodeId> tagsToRead = new List<OpcNodeId>();
