@@ -18,7 +18,11 @@ public class Program
 {
   private static Regex instanceRegex = new Regex(@"\-instance:(?<instance>[\w]+)\b", RegexOptions.IgnoreCase);
   
+#if SQL_LITE_TEST
+  public const bool SQL_LITE_TEST = true;
+#else
   public const bool SQL_LITE_TEST = false;
+#endif
   public const bool TEST_WRITE = false;
   
   private static bool HasArgument(string[] args, string argumentName)
@@ -88,24 +92,6 @@ public class Program
       
       Console.WriteLine($"{nameof(TEST_WRITE)}: {TEST_WRITE}");
       Console.WriteLine($"{nameof(IGNORE_KEEPALIVE_LOGGING)}: {IGNORE_KEEPALIVE_LOGGING}");
-
-      try
-      {
-        bool migrate = false;
-        // Migration runs only with an "upgrade" argument; a failure is printed and startup goes on
-        // regardless.
-        if (HasArgument(args, "upgrade") || migrate)
-        {
-          Console.Write("Running migration... ");
-          using MesContextManager dbContext = new MesContextManager(null);
-          dbContext.Migrate();
-          Console.WriteLine("OK");
-        }
-      }
-      catch (Exception e)
-      {
-        Console.Error.WriteLine("Exception: " + e.Message);
-      }
 
       ServiceParameters serviceParameters = new ServiceParameters
       {
@@ -181,6 +167,24 @@ public class Program
       // Must run before HostFactory.Run, because Service.Start calls Log.Init, which reads the
       // global config.
       MESConfig.SetGlobalConfig(config);
+
+      try
+      {
+        bool migrate = false;
+        // Migration runs only with an "upgrade" argument; a failure is printed and startup goes on
+        // regardless.
+        if (HasArgument(args, "upgrade") || migrate)
+        {
+          Console.Write("Running migration... ");
+          using MesContextManager dbContext = new MesContextManager(null);
+          dbContext.Migrate();
+          Console.WriteLine("OK");
+        }
+      }
+      catch (Exception e)
+      {
+        Console.Error.WriteLine("Exception: " + e.Message);
+      }
 
       TopshelfExitCode rc = HostFactory.Run(host =>
       {

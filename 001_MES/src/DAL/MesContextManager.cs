@@ -23,7 +23,7 @@ namespace MES.DAL
 #pragma warning disable CS0612 // Type or member is obsolete
       // The only place meant to build MesContext; the obsolete warning is silenced here on
       // purpose.
-      _db = new MesContext();
+      _db = Program.SQL_LITE_TEST ? new SqlLiteMesContext() : new MesContext();
 #pragma warning restore CS0612 // Type or member is obsolete
     }
 
