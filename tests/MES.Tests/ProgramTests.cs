@@ -39,7 +39,7 @@ public class ProgramTests
    [InlineData("PalletOutfeed", false)]
    public void CreateJobIfEnabled_MatchesAllTheFullOrTheShortName(string jobType, bool created)
    {
-      IJob? job = Service.CreateJobIfEnabled<PalletInfeedJob>(new[] { jobType }, () => new PalletInfeedJob(TestLine.Machine(1, 1)));
+      IJob? job = Service.CreateJobIfEnabled<PalletInfeedJob>(new[] { jobType }, () => new PalletInfeedJob(TestLine.Machine()));
       Assert.Equal(created, job != null);
    }
 }

@@ -27,15 +27,19 @@ public sealed class TestLine : IDisposable
       db.Migrate();
    }
 
-   public static MachineContext Machine(int id, int port) =>
-      new(new MachineConfig(id, null, $"Machine {id}", new[] { "All" }, new OpcUaConnectionConfig($"opc.tcp://127.0.0.1:{port}", 3)), new OpcUaManager());
+   /// <summary>A machine with an id of its own, so that its rows are apart from other tests' rows.</summary>
+   public static MachineContext Machine(int port = 0, int? workForId = null)
+   {
+      int id = Interlocked.Increment(ref _lastMachineId);
+      return new(new MachineConfig(id, workForId, $"Machine {id}", new[] { "All" }, new OpcUaConnectionConfig($"opc.tcp://127.0.0.1:{port}", 3)), new OpcUaManager());
+   }
 
    public TestLine(params Func<MachineContext, IJob>[] jobs)
    {
       Plc = new PlcServer(0);
       Plc.MesWrote += (path, value) => { lock (_written) _written.Add(PlcServer.Format(path, value)); };
       Plc.Start();
-      Context = Machine(Interlocked.Increment(ref _lastMachineId), Plc.Port);
+      Context = Machine(Plc.Port);
       Context.Jobs = jobs.Select(job => job(Context)).ToList();
       Context.StartInThread();
    }
@@ -76,6 +80,11 @@ public sealed class TestLine : IDisposable
       }
       lock (_written)
          Assert.Fail($"The MES wrote none of [{string.Join(", ", anyOf)}]; it wrote [{string.Join(", ", _written)}]");
+   }
+
+   public string[] Written
+   {
+      get { lock (_written) return _written.ToArray(); }
    }
 
    public void ClearWrites()
