@@ -62,7 +62,7 @@ public sealed class TestLine : IDisposable
    /// </summary>
    public void Handshake(string trigger, params string[] answerFlags)
    {
-      lock (_written) _written.Clear();
+      ClearWrites();
       Set(trigger, false);
       Set(trigger, true);
       WaitForWrite(answerFlags.Select(flag => flag + " = True").ToArray());
