@@ -61,8 +61,8 @@ public class KeepAliveJob : IJob, IKeepAliveJob
         // Write "I am alive"
         LastKeepAliveWriteDateTime = DateTime.UtcNow;
 
-        // First false
-        _machineContext.OpcUaManager.WriteTag(TagKeepAlive, false);
+        // First true
+        _machineContext.OpcUaManager.WriteTag(TagKeepAlive, true);
 
         // Then false (force trigger)
         _machineContext.OpcUaManager.WriteTag(TagKeepAlive, false);

@@ -88,9 +88,10 @@ class StemValidationJob: IJob
             response.Clear();
             using (var db = new MesContextManager(_machineContext))
             {
-                // A default error so that any path that returns without SetSuccess still reports a
-                // failure.
-                response.SetError("No validation step has been implemented");
+                // A default error, set without logging, so that any path that returns without
+                // SetSuccess still reports a failure.
+                response.Error = true;
+                response.ErrorCause = "No validation step has been implemented";
 
                 if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagTriggerDataDmc, out string dmc, out string error)) { response.SetError($"Could not read DMC value: {error}"); return; }
 
@@ -109,9 +110,8 @@ class StemValidationJob: IJob
         catch (Exception ex)
         {
             Log.Error($"Exception when getting order: {ex.Message}", _machineContext);
-            // IsEmpty is false after the default error on line 270, so this only applies if Clear
-            // or opening the database throws.
-            if (response.IsEmpty) response.SetError($"Technical error: {ex.Message}");
+            // Replaces the default error, but never a success already set.
+            if (!response.StemValidationDone) response.SetError($"Technical error: {ex.Message}");
         }
         finally
         {

@@ -117,8 +117,9 @@ public record MachineContext(MachineConfig Config, OpcUaManager OpcUaManager)
                   }
                }
             }
-            catch
+            catch (Exception e)
             {
+               Log.WriteException(e, this);
                if (Debugger.IsAttached)
                {
                   Debugger.Break();
