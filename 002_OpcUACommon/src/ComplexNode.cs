@@ -332,14 +332,14 @@ public class ComplexNodeWithValues
         JsonElement element = default;
         var value = System.Text.Json.JsonSerializer.Deserialize<T>(json);
 
-        var lookup = referenceTypes?.Items?.ToLookup(x => x.NodeIdValue);
+        var lookup = referenceTypes?.Items?.ToLookup(x => x.NodeId);
 
         for (int i = 0; i < value.Items.Count; i++)
         {
             var nodeItem = value.Items[i];
             if (lookup != null)
             {
-                var nodeTypeItem = lookup[nodeItem.NodeIdValue].FirstOrDefault();
+                var nodeTypeItem = lookup[nodeItem.NodeId].FirstOrDefault();
                 if (nodeTypeItem != null)
                 {
                     // Update type
@@ -499,7 +499,7 @@ public class ComplexNodeWithValues
     {
         foreach (var item in Items)
         {
-            if (item.NodeId.ValueAsString != tag.ValueAsString)
+            if (item.NodeId != tag)
                 continue;
             item.Value = value;
             return true;
