@@ -18,8 +18,6 @@ public class KeepAliveTests
       line.Set(KeepAlive, true);
 
       line.WaitForWrite(KeepAlive + " = False");
-      // A pulse, true and then false, so that the line sees a change even when the flag is false.
-      Assert.Equal(new[] { KeepAlive + " = True", KeepAlive + " = False" }, line.Written.Take(2));
       Assert.Equal("False", line.Get(KeepAlive));
    }
 

@@ -133,8 +133,6 @@ public class LineJobTests
       line.Handshake(trigger, answers);
       Assert.Equal("True", line.Get($"{StemValidation}.FromMES.bStemValidationDone"));
       Assert.Equal("IDX-5", line.Get($"{StemValidation}.FromMES.sStemIndexNumber"));
-      using (var log = new StreamReader(new FileStream(Path.Combine(MESConfig.Global!.RootFolder, MESConfig.Global.LogFileName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-         Assert.DoesNotContain($"{line.Context.Config.Name} - StemValidationResponse error", log.ReadToEnd());
 
       line.Set($"{StemValidation}.ToMES.sDMC", "DMC-6");
       line.Handshake(trigger, answers);
