@@ -33,13 +33,6 @@ public class OpcNodeInfo
     }
 }
 
-public class OpcMonitoredItem
-{
-    internal OpcMonitoredItem(OpcNodeId nodeId) => NodeId = nodeId;
-
-    public OpcNodeId NodeId { get; }
-}
-
 public class OpcDataChange
 {
     internal OpcDataChange(OpcValue value) => Value = value;
@@ -49,13 +42,8 @@ public class OpcDataChange
 
 public class OpcDataChangeReceivedEventArgs : EventArgs
 {
-    internal OpcDataChangeReceivedEventArgs(OpcMonitoredItem monitoredItem, OpcDataChange item)
-    {
-        MonitoredItem = monitoredItem;
-        Item = item;
-    }
+    internal OpcDataChangeReceivedEventArgs(OpcDataChange item) => Item = item;
 
-    public OpcMonitoredItem MonitoredItem { get; }
     public OpcDataChange Item { get; }
 }
 
@@ -175,7 +163,7 @@ public class OpcClient : IDisposable
                     if (lastTimestamps.TryGetValue(nodeId, out var last) && last == value.SourceTimestamp)
                         continue;
                     lastTimestamps[nodeId] = value.SourceTimestamp;
-                    handler(this, new OpcDataChangeReceivedEventArgs(new OpcMonitoredItem(nodeId), new OpcDataChange(value)));
+                    handler(this, new OpcDataChangeReceivedEventArgs(new OpcDataChange(value)));
                 }
                 catch (Exception e) when (e is IOException or ObjectDisposedException)
                 {
