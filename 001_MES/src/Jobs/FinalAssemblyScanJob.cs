@@ -66,10 +66,10 @@ internal class FinalAssemblyScanJob : IJob
         // line must raise the flag again.
         lastUsedTriggerDateTime = trigger.Timestamp;
 
-        StemCreate();
+        SaveScan();
     }
 
-    private void StemCreate()
+    private void SaveScan()
     {
         // Built per scan and written tag by tag, so every SetError or SetSuccess goes to the line
         // immediately.
@@ -86,14 +86,14 @@ internal class FinalAssemblyScanJob : IJob
                 return;
             }
 
-            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataProductionOrder, out string? productionOrder, out var error2))
+            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataProductionOrder, out string? productionOrder, out var productionOrderError))
             {
-                response.SetError("Could not read DMC value: " + error2);
+                response.SetError("Could not read DMC value: " + productionOrderError);
                 return;
             }
-            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataIndexNumber, out string? indexNumber, out var error3))
+            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataIndexNumber, out string? indexNumber, out var indexNumberError))
             {
-                response.SetError("Could not read DMC value: " + error3);
+                response.SetError("Could not read DMC value: " + indexNumberError);
                 return;
             }
 

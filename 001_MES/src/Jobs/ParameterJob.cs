@@ -215,10 +215,10 @@ namespace MES.Jobs
 				using (var mesContext = new MesContextManager(_machineContext))
 				{
 					//test database connection
-					var latestRecipie = RecipeDalManager.GetLatest(mesContext, indexName);
+					var latestRecipe = RecipeDalManager.GetLatest(mesContext, indexName);
 					// An index name can be created only once. Later changes have to go through the
 					// update trigger.
-					if (latestRecipie != null)
+					if (latestRecipe != null)
 					{
 						response.SetError($"Recipe with IndexName '{indexName}' already exists");
 						return;
@@ -227,13 +227,13 @@ namespace MES.Jobs
 					//get json data
 					var jsonData = data.ToJson();
 
-					//save new recipie dataset
-					var recipie = new Recipe()
+					//save new recipe dataset
+					var recipe = new Recipe()
 					{
 						IndexName = indexName,
 						DataJson = jsonData
 					};
-					RecipeDalManager.Create(mesContext, recipie);
+					RecipeDalManager.Create(mesContext, recipe);
 
 					// The recipe is stored only when SaveChanges succeeds. A database failure
 					// lands in the catch block, and the response then carries the technical error.
@@ -266,10 +266,10 @@ namespace MES.Jobs
 				using (var mesContext = new MesContextManager(_machineContext))
 				{
 					//test database connection
-					var latestRecipie = RecipeDalManager.GetLatest(mesContext, indexName);
+					var latestRecipe = RecipeDalManager.GetLatest(mesContext, indexName);
 					// Update needs a recipe that already exists for this index name. Its new data
 					// comes from the parameter nodes as they read right now.
-					if (latestRecipie == null)
+					if (latestRecipe == null)
 					{
 						response.SetError($"Recipe with IndexName '{indexName}' does not exist");
 						return;
@@ -316,7 +316,7 @@ namespace MES.Jobs
 					}
 
 					//create dataWithValues from json
-					var processDataWitchValues = ComplexNodeWithValues.CreateFromJson(latestRecipe.DataJson, _complexData);
+					var processDataWithValues = ComplexNodeWithValues.CreateFromJson(latestRecipe.DataJson, _complexData);
 					// The loop works on local copies. After a partial mismatch they narrow down to
 					// the failed nodes only, while the shared _complexData stays whole.
 					var complexData = _complexData;
@@ -337,7 +337,7 @@ namespace MES.Jobs
 							break;
 
 						//write data into opc
-						if (!_machineContext.OpcUaManager.TryWriteComplexNode(processDataWitchValues, out var invalidNodes))
+						if (!_machineContext.OpcUaManager.TryWriteComplexNode(processDataWithValues, out var invalidNodes))
 						{
 							response.SetError("Unable write database data into OPC: " + string.Join(", ", invalidNodes));
 							return;
@@ -345,7 +345,7 @@ namespace MES.Jobs
 
 						//read data from opc again to check if all values are written into OPC node correctly
 
-						var verifiedDataWitchValues = ComplexNodeWithValues.ReadFromOpc(_machineContext.OpcUaManager.Client, complexData, () => new ComplexNodeWithValues(), out invalidNodes);
+						var verifiedDataWithValues = ComplexNodeWithValues.ReadFromOpc(_machineContext.OpcUaManager.Client, complexData, () => new ComplexNodeWithValues(), out invalidNodes);
 						if (invalidNodes != null && invalidNodes.Count > 0)
 						{
 							response.SetError("Unable to read data from OPC: " + string.Join(", ", invalidNodes));
@@ -353,7 +353,7 @@ namespace MES.Jobs
 						}
 
 						//check if values of database entry and values written again into OPC node are the same
-						dataWrittenToOPCCorrectly = verifiedDataWitchValues.DataEquals(processDataWitchValues, out missingValuesFromDB, out listMissingValues, tryCount++, true);
+						dataWrittenToOPCCorrectly = verifiedDataWithValues.DataEquals(processDataWithValues, out missingValuesFromDB, out listMissingValues, tryCount++, true);
 						if (dataWrittenToOPCCorrectly)
 						{
 							break;
@@ -366,9 +366,9 @@ namespace MES.Jobs
 								Log.Error(item, _machineContext);
 
 							//load missing values again and write again to OPC
-							if (missingValuesFromDB != null && missingValuesFromDB.Count > 0 && processDataWitchValues.Items.Count != missingValuesFromDB.Count)
+							if (missingValuesFromDB != null && missingValuesFromDB.Count > 0 && processDataWithValues.Items.Count != missingValuesFromDB.Count)
 							{
-								processDataWitchValues = processDataWitchValues.CloneForOpcNodeIds<ComplexNodeWithValues>(missingValuesFromDB);
+								processDataWithValues = processDataWithValues.CloneForOpcNodeIds<ComplexNodeWithValues>(missingValuesFromDB);
 								complexData = complexData.CloneForOpcNodeIds(missingValuesFromDB);
 							}
 

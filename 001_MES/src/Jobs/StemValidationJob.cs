@@ -48,10 +48,10 @@ class StemValidationJob: IJob
     {
         if (force || _complexResponse == null)
         {
-            string cacaheFolder = MESConfig.Global.CacheFolder;
+            string cacheFolder = MESConfig.Global.CacheFolder;
             // The file name includes the machine id, so machines that share a cache folder do not
             // overwrite each other's layout.
-            string cacheFilePath = Path.Combine(cacaheFolder, $@"{_machineContext.Config.Id}_StemValidation_ComplexResponse.json");
+            string cacheFilePath = Path.Combine(cacheFolder, $@"{_machineContext.Config.Id}_StemValidation_ComplexResponse.json");
             _complexResponse = ComplexNode.CreateFromFileOrOpc(_machineContext.OpcUaManager.Client, tagResponseComplex, cacheFilePath);
             _complexResponseWithValues = ComplexNodeWithValues.CreateFrom(_complexResponse, () => new StemValidationResponse(_machineContext));
         }
