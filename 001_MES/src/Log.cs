@@ -46,8 +46,7 @@ public static class Log
       }
       catch (Exception ex)
       {
-         DateTime now = DateTime.Now;
-         File.WriteAllText(STARTUP_ERROR_LOG_PATH, $"{now} - {ex.Message}\r\n{ex.StackTrace}\r\n");
+         File.WriteAllText(STARTUP_ERROR_LOG_PATH, $"{DateTime.Now} - {ex.Message}\r\n{ex.StackTrace}\r\n");
          WriteToErrorConsole("Unable to create/open log file: "+ex.Message);
          // The exception is rethrown after logging, so the caller's own handler also sees it.
          throw;

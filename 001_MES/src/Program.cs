@@ -205,8 +205,7 @@ public class Program
       });
 
       // Turns the Topshelf result into its underlying integer for the process exit code.
-      int exitCode = (int)Convert.ChangeType(rc, rc.GetTypeCode());
-      Environment.ExitCode = exitCode;
+      Environment.ExitCode = (int)rc;
    }
    catch (Exception ex)
    {

@@ -329,7 +329,6 @@ public class ComplexNodeWithValues
     public static T? CreateFromJson<T>(string json, ComplexNode? referenceTypes = null)
         where T : ComplexNodeWithValues, new()
     {
-        JsonElement element = default;
         var value = System.Text.Json.JsonSerializer.Deserialize<T>(json);
 
         var lookup = referenceTypes?.Items?.ToLookup(x => x.NodeId);
@@ -350,9 +349,8 @@ public class ComplexNodeWithValues
                 }
             }
 
-            if (nodeItem.Value is JsonElement v)
+            if (nodeItem.Value is JsonElement element)
             {
-                element = v;
                 try
                 {
                     switch (nodeItem.Type)

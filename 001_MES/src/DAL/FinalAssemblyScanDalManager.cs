@@ -28,8 +28,7 @@ static class FinalAssemblyScanDalManager
     /// </summary>
     private static void Update(MesContextManager db, FinalAssemblyScan dbFinalAssemblyScan)
     {
-        DateTime now = DateTime.UtcNow;
-        dbFinalAssemblyScan.LastUpdatedDateTime = now;
+        dbFinalAssemblyScan.LastUpdatedDateTime = DateTime.UtcNow;
     }
 
     private static void Create(MesContextManager db, FinalAssemblyScan finalAssemblyScan)
@@ -37,7 +36,7 @@ static class FinalAssemblyScanDalManager
         DateTime now = DateTime.UtcNow;
 
         // Resets Id to 0 so the database assigns the key.
-        finalAssemblyScan.Id = new int();
+        finalAssemblyScan.Id = 0;
         finalAssemblyScan.CreatedDateTime = now;
         finalAssemblyScan.LastUpdatedDateTime = now;
         
