@@ -130,8 +130,8 @@ internal class FinalAssemblyScanJob : IJob
                     ProductionOrder = productionOrder,
                     IndexNumber = indexNumber
                 };
-                // The shown code does not reveal whether a repeated DMC adds a row or replaces
-                // one; that is decided inside this call.
+                // A scan with the same DMC, production order and index number adds no row; it only
+                // refreshes the existing row's LastUpdatedDateTime.
                 FinalAssemblyScanDalManager.CreateOrUpdate(dbContext, scan);
 
                 dbContext.SaveChanges();

@@ -91,8 +91,8 @@ public record MachineContext(MachineConfig Config, OpcUaManager OpcUaManager)
             {
                Thread.Sleep(500);
 
-               // KeepAliveJob is not assigned by the shown startup code, so this watchdog stays
-               // idle until it is set.
+               // KeepAliveJob's constructor sets this property; until one has been built, this
+               // watchdog stays idle.
                if (KeepAliveJob == null)
                {
                   continue;
