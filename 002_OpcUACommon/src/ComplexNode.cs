@@ -570,17 +570,17 @@ public class ComplexNodeWithValues
         if (Items.Count != other.Items.Count && !ignoreFieldOnlyExistingInOne)
             return false;
 
-        var ht = new Dictionary<LookupKey, ComplexNodeItemWithValue>(Math.Max(Items.Count, other.Items.Count));
+        var itemsByKey = new Dictionary<LookupKey, ComplexNodeItemWithValue>(Math.Max(Items.Count, other.Items.Count));
         foreach (var item in this.Items)
         {
-            ht[new LookupKey(item)] = item;
+            itemsByKey[new LookupKey(item)] = item;
         }
 
         bool result = true;
 
-        foreach (var item2 in other.Items)
+        foreach (var otherItem in other.Items)
         {
-            if (!ht.TryGetValue(new LookupKey(item2), out var item))
+            if (!itemsByKey.TryGetValue(new LookupKey(otherItem), out var item))
             {
                 if (ignoreFieldOnlyExistingInOne)
                     continue;
@@ -588,26 +588,26 @@ public class ComplexNodeWithValues
                 errorList ??= new List<string>();
                 failedOpcNodeIds ??= new List<OpcNodeId>();
 
-                errorList.Add($"Tag validation (exists) failed for {item2.NodeId} does not exist (Try {tryCount})");
-                failedOpcNodeIds.Add(item2.NodeId);
+                errorList.Add($"Tag validation (exists) failed for {otherItem.NodeId} does not exist (Try {tryCount})");
+                failedOpcNodeIds.Add(otherItem.NodeId);
                 result = false;
             }
-            else if (item2.Type != item.Type)
+            else if (otherItem.Type != item.Type)
             {
                 errorList ??= new List<string>();
                 failedOpcNodeIds ??= new List<OpcNodeId>();
 
-                errorList.Add($"Tag validation (type) failed for {item.NodeId} is not the same as {item2.NodeId} (Try {tryCount})");
-                failedOpcNodeIds.Add(item2.NodeId);
+                errorList.Add($"Tag validation (type) failed for {item.NodeId} is not the same as {otherItem.NodeId} (Try {tryCount})");
+                failedOpcNodeIds.Add(otherItem.NodeId);
                 result = false;
             }
-            else if (!object.Equals(item2.Value, item.Value))
+            else if (!object.Equals(otherItem.Value, item.Value))
             {
                 errorList ??= new List<string>();
                 failedOpcNodeIds ??= new List<OpcNodeId>();
 
-                errorList.Add($"Tag validation (value) failed for {item.NodeId}. Not the same value. Value '{item.Value}' != '{item2.Value}' (Try {tryCount})");
-                failedOpcNodeIds.Add(item2.NodeId);
+                errorList.Add($"Tag validation (value) failed for {item.NodeId}. Not the same value. Value '{item.Value}' != '{otherItem.Value}' (Try {tryCount})");
+                failedOpcNodeIds.Add(otherItem.NodeId);
                 result = false;
             }
         }
